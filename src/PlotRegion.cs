@@ -1003,16 +1003,6 @@ namespace TalviMex.Controls
             realSteps = 0;
             store.FractionsTypeNumeric = FractionsType.Fractions;
             if (PType == PlotType.Plot3D) {
-                if (prefs) {
-                    canv.Scale(scale_x, scale_y, scale_z);
-                    canv.Transpose(transpose_x, transpose_y, transpose_z);
-                    canv.Rotate(rotate_x, rotate_y, rotate_z);
-                    prefs = false;
-                }
-                else {
-                    canv.Rotate(-100, 10, -2);
-                }
-
                 // Every definition added during evaluation (x, y, t) is removed in the finally
                 // block by trimming the store back to this count.
                 Int32 savedStoreCount = store.Count;
@@ -1065,6 +1055,16 @@ namespace TalviMex.Controls
                     if (savedStoreCount < store.Count) {
                         store.RemoveRange(savedStoreCount, store.Count - savedStoreCount);
                     }
+                }
+                // The view is applied once the surface exists, so that it turns with the axes.
+                if (prefs) {
+                    canv.Scale(scale_x, scale_y, scale_z);
+                    canv.Transpose(transpose_x, transpose_y, transpose_z);
+                    canv.Rotate(rotate_x, rotate_y, rotate_z);
+                    prefs = false;
+                }
+                else {
+                    canv.Rotate(-100, 10, -2);
                 }
             }
 

@@ -11,6 +11,95 @@ namespace TalviMex.Controls
 	/// </summary>
 	public class Renderer : RegionEvaluable
 	{
+		#region Fields
+		/// <summary>
+		/// Centre of the projection and distance of the eye, in pixels.
+		/// </summary>
+		internal int cnx, cny, dist;
+		/// <summary>
+		/// Accumulated rotation in degrees.
+		/// </summary>
+		internal int rotate_x, rotate_y, rotate_z;
+		/// <summary>
+		/// Accumulated translation in pixels.
+		/// </summary>
+		internal int transpose_x, transpose_y, transpose_z;
+		/// <summary>
+		/// Accumulated scale factors.
+		/// </summary>
+		internal double scale_x, scale_y, scale_z;
+		/// <summary>
+		/// Pixels per unit; in 2D limits_x is vertical and limits_y horizontal.
+		/// </summary>
+		internal double limits_x, limits_y, limits_z;
+		/// <summary>
+		/// Ends of the 3D axes.
+		/// </summary>
+		internal Vertex3D axisX3D, axisY3D, axisZ3D;
+		/// <summary>
+		/// One unit along each 3D axis.
+		/// </summary>
+		internal Vertex3D ortX3D, ortY3D, ortZ3D;
+		/// <summary>
+		/// The 2D axes.
+		/// </summary>
+		internal Vertex2D axisX2D, axisY2D;
+		/// <summary>
+		/// The origins.
+		/// </summary>
+		internal Vertex2D StartPoint2D;
+		internal Vertex3D StartPoint3D;
+		/// <summary>
+		/// The state as of the last Actualize call, which painting reads.
+		/// </summary>
+		private int _cnx, _cny, _dist, _rotate_x, _rotate_y, _rotate_z, _transpose_x, _transpose_y, _transpose_z;
+		private double _scale_x, _scale_y, _scale_z, _limits_x, _limits_y, _limits_z;
+		private Vertex3D _axisX3D, _axisY3D, _axisZ3D, _ortX3D, _ortY3D, _ortZ3D, _StartPoint3D;
+		private Vertex2D _axisX2D, _axisY2D, _StartPoint2D;
+		/// <summary>
+		/// Plot type, rendering and mouse mode.
+		/// </summary>
+		internal PlotType PType;
+		internal RenderType RType;
+		internal MouseEventType METype;
+		/// <summary>
+		/// Whether the grid and the axes are drawn.
+		/// </summary>
+		internal bool DrawGrid, DrawAxes;
+		/// <summary>
+		/// The curves and surfaces shown.
+		/// </summary>
+		internal Vertex2D[][] v2d;
+		internal Vertex3D[][,] v3d;
+		/// <summary>
+		/// Colours, pens, brushes and fonts.
+		/// </summary>
+		private Color color_axis, color_plot, color_canvas;
+		private TalviMex.Drawing.ColorPen pen_axis, pen_temp;
+		private TalviMex.Drawing.ColorPen[] graphs;
+		private TalviMex.Drawing.ColorBrush brush_axis, brush_canvas, brush_temp;
+		private TalviMex.Drawing.ColorBrush[] graphsB;
+		private TalviMex.Drawing.FontInfo font, font_temp;
+		/// <summary>
+		/// Cell size of the grid, and the last cell length in pixels.
+		/// </summary>
+		private int gridSize;
+		private long lim;
+		/// <summary>
+		/// Radians per degree.
+		/// </summary>
+		private double rad;
+		/// <summary>
+		/// Mouse state of a drag.
+		/// </summary>
+		private PointF LastPosition, mouseInitial;
+		private bool IsClicked;
+		/// <summary>
+		/// The fitted limits of the 2D view.
+		/// </summary>
+		private double? leftLimit, topLimit, rightLimit, bottomLimit;
+		#endregion
+
 		#region Properties
 		/// <summary>
 		/// Set the value of GridSize
