@@ -43,7 +43,7 @@ namespace TalviMex.Example
 					Open(region);
 				}
 			}
-			catch (Exception e) when (e is IOException || e is System.Xml.XmlException || e is UnauthorizedAccessException)
+			catch (Exception e)
 			{
 				Console.Error.WriteLine("cannot open " + args[0] + ": " + e.Message);
 				return 1;

@@ -147,8 +147,6 @@ namespace TalviMex.Controls
             Large = 10;
             Accuracy = new Point(7, 7);
             canv.GridSize = 25;
-            canv.METype = MouseEventType.Rotate;
-            canv.RType = RenderType.Lines;
             canv.Color_Plot = Color.Blue;
 
             Reset(false);
@@ -207,14 +205,12 @@ namespace TalviMex.Controls
                 return;
             }
             // Repeat counts whole passes through the sequence. With 8 steps and Repeat = 2,
-            // playback stops after realSteps reaches 16. Zero means this check is skipped and the
-            // animation never stops on its own.
-            if ((Repeat != 0) && (realSteps >= (System.Math.Max(vertexes2D.Length, vertexes3D.Length) * Repeat))) {
+            // playback stops after realSteps reaches 16. Zero or -1 means this check is skipped and
+            // the animation never stops on its own.
+            if ((Repeat > 0) && (realSteps >= (System.Math.Max(vertexes2D.Length, vertexes3D.Length) * Repeat))) {
                 realSteps = 0;
                 vertexIndex = -1;
                 UnsubscribeAnimator();
-                // For Repeat == -1 the counters are reset and the subscription is dropped, but the
-                // call falls through to ShowNextStep. ShowNextStep starts again from index 0.
                 if (Repeat != -1) {
                     return; // Repeat == -1 — infinitely repeat the "animation"
                 }

@@ -1,0 +1,80 @@
+using System.Text.RegularExpressions;
+using TalviMex.Controls;
+using Xunit;
+
+namespace PlotRegion.Tests
+{
+	public class RendererTests
+	{
+		static void Drag(RegionBase region, MouseButtons button)
+		{
+			region.OnMouseDown(new MouseEventOptions { X = 10, Y = 30, Button = button });
+			region.OnMouseMove(new MouseEventOptions { X = 40, Y = 10, Button = button });
+			region.OnMouseUp(new MouseEventOptions { X = 40, Y = 10, Button = button });
+		}
+
+		[Fact]
+		public void DragRotatesA3DPlotPansInScrollModeAndZoomsInScaleModeOrWithTheRightButton()
+		{
+			TalviMex.Controls.PlotRegion plot = Host.Plot("x y *", PlotType.Plot3D);
+			Drag(plot, MouseButtons.Left);
+			Assert.Equal(new[] { -80, -20 }, new[] { plot.canv.rotate_x, plot.canv.rotate_y });
+
+			plot.OnCommandSend("PLOT2|1");
+			Drag(plot, MouseButtons.Left);
+			Assert.Equal(new[] { 30, 20 }, new[] { plot.canv.transpose_x, plot.canv.transpose_y });
+			Drag(plot, MouseButtons.Right);
+			Assert.Equal(1.1, plot.canv.scale_x, 6);
+			Assert.Equal(30, plot.canv.transpose_x);
+
+			plot.OnCommandSend("PLOT2|2");
+			Drag(plot, MouseButtons.Left);
+			Assert.Equal(1.21, plot.canv.scale_x, 6);
+			Assert.Equal(new[] { -80, -20 }, new[] { plot.canv.rotate_x, plot.canv.rotate_y });
+		}
+
+		[Fact]
+		public void DragPansA2DPlot()
+		{
+			TalviMex.Controls.PlotRegion plot = Host.Plot("x sin");
+			int before = plot.canv.v2d[0][0].rx;
+
+			Drag(plot, MouseButtons.Left);
+			Assert.Equal(new[] { 30, 20 }, new[] { plot.canv.transpose_x, plot.canv.transpose_y });
+			Assert.Equal(before + 30, plot.canv.v2d[0][0].rx);
+			Assert.Equal(130, plot.canv.StartPoint2D.rx);
+		}
+
+		[Fact]
+		public void Paints2DGridScalesAxesAndCurve()
+		{
+			string svg = Host.Svg(Host.Plot("x sin"));
+
+			Assert.Matches("<line x1=\"100\" y1=\"0\" x2=\"100\" y2=\"100\" stroke=\"#d3d3d3\"/>\\s*<text x=\"100\" [^>]*fill=\"#808080\">0</text>", svg);
+			Assert.Contains("fill=\"#808080\">-4</text>", svg);
+			Assert.Contains("<line x1=\"0\" y1=\"50\" x2=\"200\" y2=\"50\" stroke=\"#000000\"/>", svg);
+			Assert.Contains("<line x1=\"100\" y1=\"0\" x2=\"100\" y2=\"100\" stroke=\"#000000\"/>", svg);
+			Assert.Contains("fill=\"#000000\">x</text>", svg);
+			Assert.Contains("fill=\"#000000\">y</text>", svg);
+			Assert.Equal(200, Regex.Matches(svg, "stroke=\"#0000ff\"").Count);
+		}
+
+		[Fact]
+		public void Paints3DAxesTicksAndSurface()
+		{
+			TalviMex.Controls.PlotRegion plot = Host.Plot("x y *", PlotType.Plot3D);
+			string svg = Host.Svg(plot);
+
+			foreach (string label in new[] { "x", "y", "z", "0" })
+			{
+				Assert.Contains("fill=\"#000000\">" + label + "</text>", svg);
+			}
+			Assert.Equal(3 * 3, Regex.Matches(svg, "rx=\"1\" ry=\"1\" fill=\"#000000\"").Count);
+			Assert.Contains("fill=\"#808080\">6</text>", svg);
+			Assert.Equal(2 * 15 * 14, Regex.Matches(svg, "stroke=\"#0000ff\"").Count);
+
+			plot.OnCommandSend("PLOT1|0");
+			Assert.Equal(15 * 15, Regex.Matches(Host.Svg(plot), "fill=\"#0000ff\"").Count);
+		}
+	}
+}
