@@ -136,6 +136,7 @@ namespace PlotRegion.Tests
 		public void ShowsTheErrorsOfTheInput()
 		{
 			Assert.Equal("'a' is not defined", Host.Plot("a x *").ErrorText);
+			Assert.Equal("'y' is not defined", Host.Plot("x y *").ErrorText);
 			Assert.Equal("'b' is not defined", Host.Plot("x y * b +", PlotType.Plot3D).ErrorText);
 			Assert.Equal("Empty placeholder", Host.Plot("_ x +").ErrorText);
 
