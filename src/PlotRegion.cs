@@ -1051,16 +1051,17 @@ namespace TalviMex.Controls
                     if (savedStoreCount < store.Count) {
                         store.RemoveRange(savedStoreCount, store.Count - savedStoreCount);
                     }
-                }
-                // The view is applied once the surface exists, so that it turns with the axes.
-                if (prefs) {
-                    canv.Scale(scale_x, scale_y, scale_z);
-                    canv.Transpose(transpose_x, transpose_y, transpose_z);
-                    canv.Rotate(rotate_x, rotate_y, rotate_z);
-                    prefs = false;
-                }
-                else {
-                    canv.Rotate(-100, 10, -2);
+                    // The view is applied once the surface exists, so that it turns with the axes,
+                    // and also when an animation returns early.
+                    if (prefs) {
+                        canv.Scale(scale_x, scale_y, scale_z);
+                        canv.Transpose(transpose_x, transpose_y, transpose_z);
+                        canv.Rotate(rotate_x, rotate_y, rotate_z);
+                        prefs = false;
+                    }
+                    else {
+                        canv.Rotate(-100, 10, -2);
+                    }
                 }
             }
 
