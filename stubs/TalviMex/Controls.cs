@@ -204,7 +204,6 @@ namespace TalviMex.Controls
 		/// </summary>
 		protected RegionBase(SessionProfile sessionProfile)
 		{
-			SessionProfile = sessionProfile;
 			Font = new FontInfo("Arial", 10);
 		}
 		/// <summary>
@@ -212,7 +211,6 @@ namespace TalviMex.Controls
 		/// </summary>
 		protected RegionBase(RegionBase value)
 		{
-			SessionProfile = value.SessionProfile;
 			Font = value.Font;
 			size = value.size;
 		}
@@ -220,10 +218,6 @@ namespace TalviMex.Controls
 		/// Raised when the region asks to be painted again.
 		/// </summary>
 		public event EventHandler Invalidated;
-		/// <summary>
-		/// The session the region belongs to.
-		/// </summary>
-		public SessionProfile SessionProfile { get; }
 		/// <summary>
 		/// The region's size; setting it calls <see cref="Resize"/>.
 		/// </summary>

@@ -105,7 +105,7 @@ namespace TalviMex.Drawing
 		/// <summary>
 		/// Adds one SVG element.
 		/// </summary>
-		public void Add(string element)
+		internal void Add(string element)
 		{
 			elements.Add(element);
 		}

@@ -131,10 +131,6 @@ namespace TalviMex.Manager
 		/// </summary>
 		public string Name { get; set; }
 		/// <summary>
-		/// The arguments of a function definition.
-		/// </summary>
-		public Term[] Args { get; set; }
-		/// <summary>
 		/// The right-hand side.
 		/// </summary>
 		public Entry Result { get; set; }
@@ -176,7 +172,7 @@ namespace TalviMex.Manager
 		/// </summary>
 		public int AppendDefinition(string name, Term[] args, Entry result)
 		{
-			definitions.Add(new Definition { Name = name, Args = args, Result = result });
+			definitions.Add(new Definition { Name = name, Result = result });
 			return definitions.Count - 1;
 		}
 		/// <summary>

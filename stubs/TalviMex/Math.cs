@@ -158,7 +158,6 @@ namespace TalviMex.Math
 			}
 			switch (e.Text)
 			{
-				case ":": return 0;
 				case "+": case "-": return 1;
 				case "*": case "/": return 2;
 				default: return 3;
@@ -185,7 +184,7 @@ namespace TalviMex.Math
 			if (e.Type == TermType.Operator && items.Length == 2)
 			{
 				int p = Precedence(e);
-				return Wrap(items[0], p) + (e.Text == ":" ? ":=" : e.Text) + Wrap(items[1], p + 1);
+				return Wrap(items[0], p) + e.Text + Wrap(items[1], p + 1);
 			}
 			if (items.Length == 2 && (e.Text == "±" || e.Text == "∓"))
 			{

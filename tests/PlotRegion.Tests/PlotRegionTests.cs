@@ -230,6 +230,12 @@ namespace PlotRegion.Tests
 		}
 
 		[Fact]
+		public void ShowsTheFunctionAsText()
+		{
+			Assert.Equal("sin(a*x)-1", Host.Plot("a x * sin 1 -").ToString());
+		}
+
+		[Fact]
 		public void RecentresTheViewOnResize()
 		{
 			TalviMex.Controls.PlotRegion plot = Host.Plot("x y *", PlotType.Plot3D);
