@@ -128,6 +128,14 @@ namespace TalviMex.Example
 						plot.OnMouseUp(new MouseEventOptions { X = p[2], Y = p[3], Button = button });
 					}
 					return true;
+				case "copy":
+					plots.ForEach(plot => Add(plot.Clone()));
+					evaluationRequested = true;
+					return true;
+				case "size":
+					int[] size = parts[1].Split(',').Select(int.Parse).ToArray();
+					plots.ForEach(plot => plot.Size = new Size(size[0], size[1]));
+					return true;
 				case "wait":
 					Thread.Sleep(int.Parse(parts[1]));
 					return true;

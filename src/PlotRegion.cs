@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Timers;
 using Expr = TalviMex.Math.Numeric.Expression;
 
@@ -112,15 +113,15 @@ namespace TalviMex.Controls
             possibleSteps = new List<String>();
 
             prefs = true;
-            rotate_x = value.rotate_x;
-            rotate_y = value.rotate_y;
-            rotate_z = value.rotate_z;
-            transpose_x = value.transpose_x;
-            transpose_y = value.transpose_y;
-            transpose_z = value.transpose_z;
-            scale_x = value.scale_x;
-            scale_y = value.scale_y;
-            scale_z = value.scale_z;
+            rotate_x = value.canv.rotate_x;
+            rotate_y = value.canv.rotate_y;
+            rotate_z = value.canv.rotate_z;
+            transpose_x = value.canv.transpose_x;
+            transpose_y = value.canv.transpose_y;
+            transpose_z = value.canv.transpose_z;
+            scale_x = value.canv.scale_x;
+            scale_y = value.canv.scale_y;
+            scale_z = value.canv.scale_z;
             frameRate = value.frameRate;
             Repeat = value.Repeat;
             currentAnimationStep = value.currentAnimationStep;
@@ -198,10 +199,10 @@ namespace TalviMex.Controls
 
             // animaStep is static and shared by every region, so the frame check is a divisibility
             // test on it. With the 10 ms interval and a frame rate of 20, the divisor is 1000 / 10
-            // / 20 = 5, so roughly every fifth tick advances a step. If the divisor is not a whole
-            // number (for example a frame rate of 30 gives 3.33…), the remainder is rarely zero
-            // and steps almost never advance.
-            if ((animaStep % ((1000.0 / animaTimer.Interval) / frameRate)) != 0) {
+            // / 20 = 5, so roughly every fifth tick advances a step. A divisor that is not a whole
+            // number (for example 3.33… for a frame rate of 30) is rounded to whole ticks, and is
+            // never less than one tick.
+            if ((animaStep % System.Math.Max(1, System.Math.Round((1000.0 / animaTimer.Interval) / frameRate))) != 0) {
                 return;
             }
             // Repeat counts whole passes through the sequence. With 8 steps and Repeat = 2,
@@ -1051,8 +1052,12 @@ namespace TalviMex.Controls
                     if (savedStoreCount < store.Count) {
                         store.RemoveRange(savedStoreCount, store.Count - savedStoreCount);
                     }
-                    // The view is applied once the surface exists, so that it turns with the axes,
-                    // and also when an animation returns early.
+                    // The view is applied once the surface exists, so that it turns with the axes.
+                    // An animation's frames are put on the canvas together for it, so that each
+                    // frame is turned once; the first frame is shown until the timer advances.
+                    if (vertexes3D.Length > 0) {
+                        canv.v3d = vertexes3D.Where(frame => frame != null).SelectMany(frame => frame).ToArray();
+                    }
                     if (prefs) {
                         canv.Scale(scale_x, scale_y, scale_z);
                         canv.Transpose(transpose_x, transpose_y, transpose_z);
@@ -1061,6 +1066,9 @@ namespace TalviMex.Controls
                     }
                     else {
                         canv.Rotate(-100, 10, -2);
+                    }
+                    if (vertexes3D.Length > 0) {
+                        canv.v3d = vertexes3D[0];
                     }
                 }
             }

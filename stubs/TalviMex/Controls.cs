@@ -213,6 +213,7 @@ namespace TalviMex.Controls
 		{
 			Font = value.Font;
 			size = value.size;
+			InDate = value.InDate;
 		}
 		/// <summary>
 		/// Raised when the region asks to be painted again.
@@ -419,6 +420,18 @@ namespace TalviMex.Controls
 		{
 			canv.Size = Size;
 			OnSizeChanged(new MouseEventOptions());
+			Rebuild();
+		}
+		/// <summary>
+		/// Asks the host to evaluate again when the canvas is out of date; it counts as in date after.
+		/// </summary>
+		private void Rebuild()
+		{
+			if (!canv.InDate)
+			{
+				canv.InDate = true;
+				RequestEvaluation(true);
+			}
 		}
 		/// <summary>
 		/// Called after the canvas has been resized.
@@ -446,6 +459,7 @@ namespace TalviMex.Controls
 		public override void OnMouseMove(MouseEventOptions e)
 		{
 			canv.OnMouseMove(e);
+			Rebuild();
 		}
 		/// <summary>
 		/// Passes the event to the canvas.

@@ -219,9 +219,10 @@ namespace PlotRegion.Tests
 			plot.OnCommandSend("PLOT1|0");
 			plot.OnMouseDown(new MouseEventOptions { X = 10, Y = 10 });
 			plot.OnMouseMove(new MouseEventOptions { X = 40, Y = 30 });
-			plot.OnEvaluation(new TalviMex.Manager.Store());
 
+			// Copied before the evaluation that the drag asks for; a paste then evaluates both.
 			TalviMex.Controls.PlotRegion copy = Assert.IsType<TalviMex.Controls.PlotRegion>(plot.Clone());
+			plot.OnEvaluation(new TalviMex.Manager.Store());
 			copy.OnEvaluation(new TalviMex.Manager.Store());
 
 			Assert.Equal("sin(x)", copy.ToString());

@@ -38,11 +38,17 @@ namespace PlotRegion.Tests
 		{
 			TalviMex.Controls.PlotRegion plot = Host.Plot("x sin");
 			int before = plot.canv.v2d[0][0].rx;
+			bool requested = false;
+			plot.EvaluationRequested += (sender, e) => requested = true;
 
 			Drag(plot, MouseButtons.Left);
 			Assert.Equal(new[] { 30, 20 }, new[] { plot.canv.transpose_x, plot.canv.transpose_y });
 			Assert.Equal(before + 30, plot.canv.v2d[0][0].rx);
 			Assert.Equal(130, plot.canv.StartPoint2D.rx);
+			Assert.True(requested);
+
+			plot.OnEvaluation(new TalviMex.Manager.Store());
+			Assert.Equal(new[] { 0, 200 }, new[] { plot.canv.v2d[0][0].rx, plot.canv.v2d[0][200].rx });
 		}
 
 		[Fact]
