@@ -228,8 +228,8 @@ namespace TalviMex.Controls
             vertexIndex += forward ? 1 : -1;
 
             // CheckVertexIndex wraps the index at both ends: past the last step it goes to 0, and
-            // below 0 it goes to the last step. It returns false only when neither array holds any
-            // steps.
+            // below 0 it goes to the last step. It returns false only when the array of the current
+            // plot type holds no steps.
             if (!CheckVertexIndex()) { // Null pointer control and simple defence from bad values
                 return;
             }
@@ -890,13 +890,13 @@ namespace TalviMex.Controls
 
         /// <summary>
         /// Checks vertexIndex for null pointers on elements and for range.
-        /// If vertexes2D and vertexes3D elements are null it will return false.
-        /// If vertexIndex less than zero or exceeded vertexes2D and vertexes3D length
+        /// If the steps of the current plot type (vertexes2D or vertexes3D) are empty it will return false.
+        /// If vertexIndex less than zero or exceeded their length
         /// it modifies vertexIndex.
         /// </summary>
         Boolean CheckVertexIndex()
         {
-            Int32 vLen = System.Math.Max(vertexes2D.Length, vertexes3D.Length);
+            Int32 vLen = (PType == PlotType.Plot2D) ? vertexes2D.Length : vertexes3D.Length;
             if (vLen == 0) {
                 return false;
             }
@@ -1030,12 +1030,10 @@ namespace TalviMex.Controls
                             return;
                         }
                     }
-                    else {
-                        // With no animation, the step arrays are emptied so that CheckVertexIndex
-                        // stops any running sequence.
-                        vertexes3D = new Vertex3D[0][][,];
-                        canv.v3d = FunctionLoader3D(store);
-                    }
+                    // With no animation, or a parameter that is not a vector, the step arrays are
+                    // emptied so that CheckVertexIndex stops any running sequence.
+                    vertexes3D = new Vertex3D[0][][,];
+                    canv.v3d = FunctionLoader3D(store);
                 }
                 catch (System.Threading.ThreadAbortException) {
                     ShowError(new GeneralException(Errors.Broken), Term.Empty);
@@ -1047,6 +1045,7 @@ namespace TalviMex.Controls
                     ShowError(me, me.Element);
                 }
                 catch (System.Exception) {
+                    canv.v2d = null; canv.v3d = null;
                 }
                 finally {
                     if (savedStoreCount < store.Count) {
@@ -1109,10 +1108,8 @@ namespace TalviMex.Controls
                             return;
                         }
                     }
-                    else {
-                        vertexes2D = new Vertex2D[0][][];
-                        canv.v2d = FunctionLoader2D(store);
-                    }
+                    vertexes2D = new Vertex2D[0][][];
+                    canv.v2d = FunctionLoader2D(store);
                 }
                 catch (System.Threading.ThreadAbortException) {
                     canv.v2d = null; canv.v3d = null;

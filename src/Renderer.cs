@@ -131,7 +131,10 @@ namespace TalviMex.Controls
 		/// </summary>
 		public Color Color_Canvas
 		{
-			set { color_canvas = value; }
+			set { 
+				color_canvas = value; 
+				brush_canvas = new TalviMex.Drawing.ColorBrush(color_canvas);
+			}
 		}
 		#endregion
 
@@ -199,22 +202,23 @@ namespace TalviMex.Controls
 			RType = value.RType;
 			METype = value.METype;
 
-			axisX3D = value.axisX3D;
-			axisY3D = value.axisY3D;
-			axisZ3D = value.axisZ3D;
+			axisX3D = new Vertex3D(value.axisX3D.X, value.axisX3D.Y, value.axisX3D.Z);
+			axisY3D = new Vertex3D(value.axisY3D.X, value.axisY3D.Y, value.axisY3D.Z);
+			axisZ3D = new Vertex3D(value.axisZ3D.X, value.axisZ3D.Y, value.axisZ3D.Z);
 
 			limits_x = value.limits_x;
 			limits_y = value.limits_y;
 			limits_z = value.limits_z;
 
-			ortX3D = value.ortX3D;
-			ortY3D = value.ortY3D;
-			ortZ3D = value.ortZ3D;
+			ortX3D = new Vertex3D(value.ortX3D.X, value.ortX3D.Y, value.ortX3D.Z);
+			ortY3D = new Vertex3D(value.ortY3D.X, value.ortY3D.Y, value.ortY3D.Z);
+			ortZ3D = new Vertex3D(value.ortZ3D.X, value.ortZ3D.Y, value.ortZ3D.Z);
 
 			DrawGrid = value.DrawGrid;
 			DrawAxes = value.DrawAxes;
 
 			Init();
+			StartPoint3D.Transpose(value.StartPoint3D.X, value.StartPoint3D.Y, value.StartPoint3D.Z);
 		}
 
 		/// <summary>
@@ -427,6 +431,8 @@ namespace TalviMex.Controls
 				Transpose(0, -(this.Size.Height - StartPoint2D.ry) - (int)(limits_x * value), 0);
 				// draw image again
 				Refresh();			
+				// update informations about current scale
+				Actualize();
 			}
 		}
 
@@ -1188,8 +1194,8 @@ namespace TalviMex.Controls
 		/// </summary>
 		public override RegionBase Clone()
 		{
-			// The copy constructor copies the vertex references instead of deep copies, and it
-			// resets the colours and fonts to their defaults.
+			// The copy constructor copies the 3D axes, unit vertices and origin into vertices of
+			// its own, and it resets the colours and fonts to their defaults.
 			return new Renderer(this);
 		}
 

@@ -113,6 +113,19 @@ namespace PlotRegion.Tests
 		}
 
 		[Fact]
+		public void PlotsWithoutAnimationWhenTheParameterIsNotAVector()
+		{
+			TalviMex.Controls.PlotRegion plot = Animated(0);
+			plot.OnEvaluation(Host.Store("n", "5"));
+			Assert.Equal("'t' is not defined", plot.ErrorText);
+
+			plot.OnCommandSend("PLOT3|1");
+			plot.math.Terms = Host.Terms("x y *");
+			plot.OnEvaluation(Host.Store("n", "5"));
+			Assert.Single(plot.canv.v3d);
+		}
+
+		[Fact]
 		public void StepsWrapAroundAtBothEnds()
 		{
 			TalviMex.Controls.PlotRegion plot = Animated(0);

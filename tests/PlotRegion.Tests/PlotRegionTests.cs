@@ -130,6 +130,10 @@ namespace PlotRegion.Tests
 			Vertex3D[,] points = Assert.Single(plot.canv.v3d);
 			Assert.Equal(new[] { 2, 1 }, new[] { points.GetLength(0), points.GetLength(1) });
 			AssertAt(Turned(40, 50, 60), points[1, 0]);
+
+			plot.math.Terms = Host.Terms("1 2 3 4 1 4 mat:6");
+			plot.OnEvaluation(new Store());
+			Assert.Null(plot.canv.v3d);
 		}
 
 		[Fact]

@@ -23,6 +23,11 @@ namespace PlotRegion.Tests
 			plot.OnCommandSend("PLOT2|1");
 			Drag(plot, MouseButtons.Left);
 			Assert.Equal(new[] { 30, 20 }, new[] { plot.canv.transpose_x, plot.canv.transpose_y });
+			Renderer copy = (Renderer)plot.canv.Clone();
+			double axis = plot.canv.axisX3D.X;
+			Drag(copy, MouseButtons.Left);
+			Assert.Equal(axis, plot.canv.axisX3D.X);
+			Assert.Equal(plot.canv.axisX3D.X - plot.canv.StartPoint3D.X, copy.axisX3D.X - copy.StartPoint3D.X, 6);
 			Drag(plot, MouseButtons.Right);
 			Assert.Equal(1.1, plot.canv.scale_x, 6);
 			Assert.Equal(30, plot.canv.transpose_x);
@@ -63,6 +68,15 @@ namespace PlotRegion.Tests
 			Assert.Contains("fill=\"#000000\">x</text>", svg);
 			Assert.Contains("fill=\"#000000\">y</text>", svg);
 			Assert.Equal(200, Regex.Matches(svg, "stroke=\"#0000ff\"").Count);
+
+			TalviMex.Controls.PlotRegion fitted = Host.Plot("x sin");
+			fitted.canv.Color_Canvas = System.Drawing.Color.Yellow;
+			fitted.canv.TopLimit = 1;
+			fitted.canv.BottomLimit = -1;
+			svg = Host.Svg(fitted);
+			Assert.Contains("<rect x=\"0\" y=\"0\" width=\"200\" height=\"100\" fill=\"#ffff00\"/>", svg);
+			Assert.Contains("<line x1=\"0\" y1=\"25\" x2=\"200\" y2=\"25\" stroke=\"#d3d3d3\"/>", svg);
+			Assert.Contains("fill=\"#808080\">0.5</text>", svg);
 		}
 
 		[Fact]
