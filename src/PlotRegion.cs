@@ -208,7 +208,7 @@ namespace TalviMex.Controls
             // Repeat counts whole passes through the sequence. With 8 steps and Repeat = 2,
             // playback stops after realSteps reaches 16. Zero or -1 means this check is skipped and
             // the animation never stops on its own.
-            if ((Repeat > 0) && (realSteps >= (System.Math.Max(vertexes2D.Length, vertexes3D.Length) * Repeat))) {
+            if ((Repeat > 0) && (realSteps >= (((PType == PlotType.Plot2D) ? vertexes2D.Length : vertexes3D.Length) * Repeat))) {
                 realSteps = 0;
                 vertexIndex = -1;
                 UnsubscribeAnimator();
