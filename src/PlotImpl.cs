@@ -26,22 +26,21 @@ namespace TalviMex.Controls
 		}
 		MenuButton[] IPluginCustomRegion.GetMenuItems(SessionProfile sessionProfile)
 		{
-			MenuButton menuButton = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[151]);
-			MenuButton menuButton2 = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[152], new ButtonAction(this.Insert2D));
-			MenuButton menuButton3 = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[153], new ButtonAction(this.Insert3D));
-			menuButton2.Behavior = MenuButtonBehavior.Leaf;
-			menuButton2.Icon = SessionsManager.Current.Specifics.BitmapFromResources(GlobalProfile.GetAssembly<PlotImpl>(), "PlotRegion.Resources.oscilloscope.png");
-			menuButton2.ShortcutKeyDisplayString = "@";
-			menuButton3.Behavior = MenuButtonBehavior.Leaf;
+			MenuButton plotMenu = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[151]);
+			MenuButton plot2DButton = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[152], new ButtonAction(this.Insert2D));
+			MenuButton plot3DButton = new MenuButton(sessionProfile.CurrentLanguage.StringsGUI[153], new ButtonAction(this.Insert3D));
+			plot2DButton.Behavior = MenuButtonBehavior.Leaf;
+			plot2DButton.Icon = SessionsManager.Current.Specifics.BitmapFromResources(GlobalProfile.GetAssembly<PlotImpl>(), "PlotRegion.Resources.oscilloscope.png");
+			plot2DButton.ShortcutKeyDisplayString = "@";
+			plot3DButton.Behavior = MenuButtonBehavior.Leaf;
 			// Fixed menu ordering index for the plot group.
-			menuButton.Index = 1073741913;
-			menuButton.AppendChild(menuButton2);
-			menuButton.AppendChild(menuButton3);
-			MenuButton[] result = new MenuButton[]
+			plotMenu.Index = 1073741913;
+			plotMenu.AppendChild(plot2DButton);
+			plotMenu.AppendChild(plot3DButton);
+			return new MenuButton[]
 			{
-				menuButton
+				plotMenu
 			};
-			return result;
 		}
 		string[] IPluginCustomRegion.SupportedClipboardFormats
 		{
@@ -57,28 +56,28 @@ namespace TalviMex.Controls
 		private void Insert2D(MenuButtonArgs args)
 		{
 			PlotRegion plotRegion = new PlotRegion(args.SessionProfile);
-			int num = 350;
+			int width = 350;
 			// Platforms other than Windows get a smaller default width of 220 instead of 350.
 			if (GlobalProfile.Platform != PlatformType.Windows)
 			{
-				num = 220;
+				width = 220;
 			}
 			// Height is two thirds of width: 350 gives 233, 220 gives 146 after truncation.
-			plotRegion.Size = new Size(num, (int)((float)num / 1.5f));
+			plotRegion.Size = new Size(width, (int)(width / 1.5f));
 			// Command argument 0 selects the 2D plot; Insert3D sends 1 instead.
-			plotRegion.OnCommandSend("PLOT3|" + 0);
+			plotRegion.OnCommandSend("PLOT3|" + (int)PlotType.Plot2D);
 			args.CurrentRegion = plotRegion;
 		}
 		private void Insert3D(MenuButtonArgs args)
 		{
 			PlotRegion plotRegion = new PlotRegion(args.SessionProfile);
-			int num = 350;
+			int width = 350;
 			if (GlobalProfile.Platform != PlatformType.Windows)
 			{
-				num = 220;
+				width = 220;
 			}
-			plotRegion.Size = new Size(num, (int)((float)num / 1.5f));
-			plotRegion.OnCommandSend("PLOT3|" + 1);
+			plotRegion.Size = new Size(width, (int)(width / 1.5f));
+			plotRegion.OnCommandSend("PLOT3|" + (int)PlotType.Plot3D);
 			args.CurrentRegion = plotRegion;
 		}
 		void IPlugin.Initialize()
@@ -93,7 +92,7 @@ namespace TalviMex.Controls
 				// Cycles the step counter over one second of ticks: with a 100 ms interval, steps
 				// run 0 to 9 and the tick after 9 resets it to 0. An interval above 1000 ms keeps
 				// it at 0.
-				if ((double)PlotRegion.animaStep < 1000.0 / PlotRegion.animaTimer.Interval - 1.0)
+				if (PlotRegion.animaStep < 1000.0 / PlotRegion.animaTimer.Interval - 1.0)
 				{
 					PlotRegion.animaStep++;
 					return;

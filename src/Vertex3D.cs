@@ -49,9 +49,9 @@ namespace TalviMex.Controls
 		/// </summary>
 		public void Perspective(int cnx, int cny, int dist)
 		{
-			double num = this.Z / (double)dist + 1.0;
-			this.rx = (int)((double)cnx + this.X / num);
-			this.ry = (int)((double)cny - this.Y / num);
+			double depth = this.Z / dist + 1.0;
+			this.rx = (int)(cnx + this.X / depth);
+			this.ry = (int)(cny - this.Y / depth);
 		}
 	}
 	public enum MouseEventType
