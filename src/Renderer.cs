@@ -300,9 +300,9 @@ namespace TalviMex.Controls
 
 		#region Determinate numbers on axes
 		/// <summary>
-		/// Counts the latitude of the cell on the axis.
+		/// Counts the units that one cell of the grid spans on the axis.
 		/// </summary>
-		private double CountIncc(double limits)
+		private double CountCellStep(double limits)
 		{
 			// Cells per unit, rounded to a whole number: with gridSize 30 and limits 10 this gives
 			// 3. When limits exceed gridSize the result rounds to 0, and the loop below halves it
@@ -446,7 +446,7 @@ namespace TalviMex.Controls
 		{
 			// The painting code reads only the underscored copies, so it shows the state as of the
 			// last Actualize call.
-			double xInit = CountIncc(_limits_y);
+			double xInit = CountCellStep(_limits_y);
 			// number of the last painted cell on the axis
 			long lastX = (long)((this.Size.Width - _StartPoint2D.rx) / (xInit * _limits_y));
 			// number of the first painted cell on the axis (may be negative)
@@ -474,7 +474,7 @@ namespace TalviMex.Controls
 		/// </summary>
 		private void PaintVerticalScale(PaintEventOptions e)
 		{
-			double yInit = CountIncc(_limits_x);
+			double yInit = CountCellStep(_limits_x);
 			// number of the last painted cell on the axis
 			long lastY = (long)((this.Size.Height - _StartPoint2D.ry) / (yInit * _limits_x));
 			// number of the first painted cell on the axis (may be negative)
@@ -507,7 +507,7 @@ namespace TalviMex.Controls
 		/// </summary>
 		private void GridPainting3D(PaintEventOptions e)
 		{
-			// Unlike CountIncc, this step is never below 1 unless it rounds to 0. The branch below
+			// Unlike CountCellStep, this step is never below 1 unless it rounds to 0. The branch below
 			// covers that case.
 			double st = Convert.ToInt32(gridSize / _limits_x);
 			// actual line length in view
@@ -516,19 +516,19 @@ namespace TalviMex.Controls
 			if (lim == 0) lim = this.Size.Height;
 
 			// scale factors of view area coordinates
-			double zx = (double)_ortX3D.Z / (double)_dist + 1;
-			double zy = (double)_ortY3D.Z / (double)_dist + 1;
-			double zz = (double)_ortZ3D.Z / (double)_dist + 1;
+			double zx = _ortX3D.Z / _dist + 1;
+			double zy = _ortY3D.Z / _dist + 1;
+			double zz = _ortZ3D.Z / _dist + 1;
 
 			// coordinates of axes
-			double tx_x = (double)_cnx - _StartPoint3D.rx + _ortX3D.X / zx;
+			double tx_x = _cnx - _StartPoint3D.rx + _ortX3D.X / zx;
 			// The screen offset of one unit along each axis, measured from the projected origin.
 			// The tick positions are multiples of it added back to the origin.
-			double ty_x = (double)_cnx - _StartPoint3D.rx + _ortY3D.X / zy;
-			double tz_x = (double)_cnx - _StartPoint3D.rx + _ortZ3D.X / zz;
-			double tx_y = (double)_cny - _StartPoint3D.ry - _ortX3D.Y / zx;
-			double ty_y = (double)_cny - _StartPoint3D.ry - _ortY3D.Y / zy;
-			double tz_y = (double)_cny - _StartPoint3D.ry - _ortZ3D.Y / zz;
+			double ty_x = _cnx - _StartPoint3D.rx + _ortY3D.X / zy;
+			double tz_x = _cnx - _StartPoint3D.rx + _ortZ3D.X / zz;
+			double tx_y = _cny - _StartPoint3D.ry - _ortX3D.Y / zx;
+			double ty_y = _cny - _StartPoint3D.ry - _ortY3D.Y / zy;
+			double tz_y = _cny - _StartPoint3D.ry - _ortZ3D.Y / zz;
 
 			// length accordion for drawing
 			int len = (int)(System.Math.Sqrt((_axisX3D.X - _StartPoint3D.X) * (_axisX3D.X - _StartPoint3D.X) +
@@ -643,13 +643,13 @@ namespace TalviMex.Controls
 											    vertices3D[i1][j1+1, k1] != null &&
 											    vertices3D[i1][j1+1, k1].Z > -dist)
 											{
-												CustomLineDrawing(e, GetPen(i1), (int) vertices3D[i1][j1,k1].rx,  (int) vertices3D[i1][j1,k1].ry,  (int) vertices3D[i1][j1+1,k1].rx,  (int) vertices3D[i1][j1+1,k1].ry);
+												CustomLineDrawing(e, GetPen(i1), vertices3D[i1][j1,k1].rx,  vertices3D[i1][j1,k1].ry,  vertices3D[i1][j1+1,k1].rx,  vertices3D[i1][j1+1,k1].ry);
 											}
 											if (k1 + 1 < vertices3D[i1].GetLength(1) &&
 											    vertices3D[i1][j1,k1+1] != null &&
 											    vertices3D[i1][j1,k1+1].Z > -dist)
 											{
-												CustomLineDrawing(e, GetPen(i1), (int) vertices3D[i1][j1,k1].rx,  (int) vertices3D[i1][j1,k1].ry,  (int) vertices3D[i1][j1,k1+1].rx,  (int) vertices3D[i1][j1,k1+1].ry);
+												CustomLineDrawing(e, GetPen(i1), vertices3D[i1][j1,k1].rx,  vertices3D[i1][j1,k1].ry,  vertices3D[i1][j1,k1+1].rx,  vertices3D[i1][j1,k1+1].ry);
 											}
 										}
 									}
@@ -722,7 +722,7 @@ namespace TalviMex.Controls
 											DrawVertex2DText(e, (Vertex2DText)vertices2D[i][j]);
 										}else if (vertices2D[i][j + 1] != null)
 										{
-											CustomLineDrawing(e, GetPen(i), (int) vertices2D[i][j].rx,  (int) vertices2D[i][j].ry,  (int) vertices2D[i][j+1].rx,  (int) vertices2D[i][j+1].ry);
+											CustomLineDrawing(e, GetPen(i), vertices2D[i][j].rx,  vertices2D[i][j].ry,  vertices2D[i][j+1].rx,  vertices2D[i][j+1].ry);
 										}
 									}
 								}
@@ -795,7 +795,7 @@ namespace TalviMex.Controls
 			
 			// Marker sizes scale with the font. At size 10 the factor is 1, so an "o" is 6 px
 			// across.
-			float less = (aFontToUse.Size / 10.0f);
+			float scale = (aFontToUse.Size / 10.0f);
 			
 			string text = TermsConverter.DecodeText(v.Text);
 
@@ -803,29 +803,29 @@ namespace TalviMex.Controls
 			// written as a string.
 			switch(text){
 				case "o": {
-					e.Graphics.DrawEllipse(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(3*less), (int)( 6*less), (int)(6*less));
+					e.Graphics.DrawEllipse(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(3*scale), (int)( 6*scale), (int)(6*scale));
 					break;
 				}
 				case "x": {
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(3*less), e.ClipRectangle.X + v.rx +  (int)(3*less), e.ClipRectangle.Y + v.ry + (int)(3*less));
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*less), e.ClipRectangle.Y + v.ry + (int)(3*less), e.ClipRectangle.X + v.rx +  (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(3*less));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(3*scale), e.ClipRectangle.X + v.rx +  (int)(3*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale), e.ClipRectangle.X + v.rx +  (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(3*scale));
 					break;
 				}
 				case "*": {
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(0*less), e.ClipRectangle.Y + v.ry - (int)(3*less), e.ClipRectangle.X + v.rx        +(int)(2*less), e.ClipRectangle.Y + v.ry + (int)(3*less));
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(2*less), e.ClipRectangle.Y + v.ry + (int)(3*less), e.ClipRectangle.X + v.rx -  (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(1*less));
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(1*less), e.ClipRectangle.X + v.rx        +(int)(3*less), e.ClipRectangle.Y + v.ry - (int)(1*less));
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(3*less), e.ClipRectangle.Y + v.ry - (int)(1*less), e.ClipRectangle.X + v.rx -  (int)(2*less), e.ClipRectangle.Y + v.ry + (int)(3*less));
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(2*less), e.ClipRectangle.Y + v.ry + (int)(3*less), e.ClipRectangle.X + v.rx +  (int)(0*less), e.ClipRectangle.Y + v.ry - (int)(3*less));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(0*scale), e.ClipRectangle.Y + v.ry - (int)(3*scale), e.ClipRectangle.X + v.rx        +(int)(2*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(2*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale), e.ClipRectangle.X + v.rx -  (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(1*scale));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(1*scale), e.ClipRectangle.X + v.rx        +(int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(1*scale));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx + (int)(3*scale), e.ClipRectangle.Y + v.ry - (int)(1*scale), e.ClipRectangle.X + v.rx -  (int)(2*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(2*scale), e.ClipRectangle.Y + v.ry + (int)(3*scale), e.ClipRectangle.X + v.rx +  (int)(0*scale), e.ClipRectangle.Y + v.ry - (int)(3*scale));
 					break;
 				}
 				case ".": {
-					e.Graphics.FillEllipse(aBrushToUse, e.ClipRectangle.X + v.rx - (int)(2*less), e.ClipRectangle.Y + v.ry - (int)(2*less), (int)( 4*less), (int)(4*less));
+					e.Graphics.FillEllipse(aBrushToUse, e.ClipRectangle.X + v.rx - (int)(2*scale), e.ClipRectangle.Y + v.ry - (int)(2*scale), (int)( 4*scale), (int)(4*scale));
 					break;
 				}
 				case "+": {
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(4*less), e.ClipRectangle.Y + v.ry, e.ClipRectangle.X + v.rx +  (int)(4*less), e.ClipRectangle.Y + v.ry);
-					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx, e.ClipRectangle.Y + v.ry - (int)(4*less), e.ClipRectangle.X + v.rx,  e.ClipRectangle.Y + v.ry + (int)(4*less));
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx - (int)(4*scale), e.ClipRectangle.Y + v.ry, e.ClipRectangle.X + v.rx +  (int)(4*scale), e.ClipRectangle.Y + v.ry);
+					e.Graphics.DrawLine(aPenToUse, e.ClipRectangle.X + v.rx, e.ClipRectangle.Y + v.ry - (int)(4*scale), e.ClipRectangle.X + v.rx,  e.ClipRectangle.Y + v.ry + (int)(4*scale));
 				break;
 				}
 				default: {
