@@ -670,7 +670,7 @@ namespace TalviMex.Controls
             else {
                 step = 1;
             }
-            Double x, y, y2;
+            Double x, y, z;
             Int32 i, j;
             TNumber result;
             Int32 lenE = 1;
@@ -716,24 +716,24 @@ namespace TalviMex.Controls
                 for (y = -Accuracy.Y, j = 0; y <= Accuracy.Y; y += step, j++) {
                     String strStart2 = MathMethods.LongNumber(y);
                     store.UpdateAt(index2, new Entry(strStart2));
-                    y2 = Double.NaN;
+                    z = Double.NaN;
 
                     try {
                         result = Computation.NumericCalculation(new Entry(newIMG), store);
                         for (Int32 lenE_ = lenE - 1; lenE_ >= 0; lenE_--) {
                             if (lenE == 1) {
-                                y2 = result.obj.ToDouble();
+                                z = result.obj.ToDouble();
                             }
                             else {
-                                y2 = ((TSystem)result.obj).matrix[lenE_].obj.ToDouble();
+                                z = ((TSystem)result.obj).matrix[lenE_].obj.ToDouble();
                             }
-                            if (Double.IsNaN(y2) || Double.IsInfinity(y2)) {
+                            if (Double.IsNaN(z) || Double.IsInfinity(z)) {
                                 res[lenE_][i, j] = null;
                             }
                             else {
                                 // All three coordinates are multiplied by Large so that the
                                 // surface matches the axes set up in Reset.
-                                res[lenE_][i, j] = new Vertex3D(x * Large, y * Large, y2 * Large);
+                                res[lenE_][i, j] = new Vertex3D(x * Large, y * Large, z * Large);
                             }
                         }
                     }
@@ -864,7 +864,7 @@ namespace TalviMex.Controls
             else if (canv.PType == PlotType.Plot2D) {
                 // Both 2D limits are based on the canvas aspect ratio divided by 1.66. For
                 // example, 500 by 300 gives 500 / 300 / 1.66 ≈ 1.0, so both limits are about 10.
-                Double scale = ((Double)canv.Size.Width) / ((Double)canv.Size.Height) / ((Double)1.66);
+                Double scale = (Double)canv.Size.Width / canv.Size.Height / 1.66;
                 canv.limits_x = 10.0 * scale;
                 canv.limits_y = 10.0 * scale;
                 canv.cnx = canv.Size.Width;
@@ -1205,7 +1205,7 @@ namespace TalviMex.Controls
 
             String grid = storage.Properties.GetString("grid", "true");
             String axes = storage.Properties.GetString("axes", "true");
-            String instrFreq = storage.Properties.GetString("frameRate", frameRate.ToString());
+            String rate = storage.Properties.GetString("frameRate", frameRate.ToString());
             String repeat = storage.Properties.GetString("repeat", Repeat.ToString());
 
             PlotType pt = PlotType.Plot2D;
@@ -1254,7 +1254,7 @@ namespace TalviMex.Controls
 
             DrawGrid = Convert.ToBoolean(grid);
             DrawAxes = Convert.ToBoolean(axes);
-            frameRate = Convert.ToInt32(instrFreq);
+            frameRate = Convert.ToInt32(rate);
             Repeat = Convert.ToInt32(repeat);
 
             RType = rt;
